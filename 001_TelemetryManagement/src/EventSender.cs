@@ -66,9 +66,8 @@ namespace TelemetryManagement
             // Example: "E/@^@/a/@^@/1" gives name E with {a: 1}.
             for (int i = 1; i < estrarray.Length - 1;)
             {
-                // This tests the event name, not the key, so it only skips the rest when a
-                // property key equals the event name.
-                if (!dataPointProperties.ContainsKey(evntname))
+                // The first value for a key wins, as in Request.AddPropertyToEvent.
+                if (!dataPointProperties.ContainsKey(estrarray[i]))
                 {
                     try
                     {
@@ -76,8 +75,8 @@ namespace TelemetryManagement
                     }
                     catch (ArgumentException)
                     {
-                        // A duplicate key fails this one event, which also stops the whole
-                        // ReadEvent batch at this row.
+                        // A key that the dictionary refuses fails this one event, which also
+                        // stops the whole ReadEvent batch at this row.
                         return false;
                     }
                 }
