@@ -103,10 +103,10 @@ namespace TelemetryManagement
         {
             lock (thisLock)
             {
-                // The cap is checked before the insert with <=, so the table can reach
-                // maxTableRecordsNumber + 1 rows; past that, new events are dropped rather than
+                // The cap is checked before the insert, so the table holds at most
+                // maxTableRecordsNumber rows; past that, new events are dropped rather than
                 // evicting old ones.
-                if (!Blacklisted(request) && NumberRecordsDB() <= maxTableRecordsNumber)
+                if (!Blacklisted(request) && NumberRecordsDB() < maxTableRecordsNumber)
                 {
                     StringBuilder sb = new StringBuilder();
                     string data = null;
