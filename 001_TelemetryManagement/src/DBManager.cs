@@ -425,9 +425,10 @@ namespace TelemetryManagement
                     return true;
                 }
 
-                // This comparison is textual, not numeric. For example "10.0" sorts before "9.0",
-                // so "|9.0" does not match version "10.0".
-                int compareVersions = string.Compare(leftVersion, rightVersion, true);
+                // Versions that System.Version parses are compared numerically, so "|9.0" matches
+                // "10.0"; any other pair is compared as text.
+                int compareVersions = System.Version.TryParse(leftVersion, out System.Version leftParsed) && System.Version.TryParse(rightVersion, out System.Version rightParsed)
+                    ? leftParsed.CompareTo(rightParsed) : string.Compare(leftVersion, rightVersion, true);
 
                 // Here right is a lower bound: "|2.0" on the right matches "3.0" on the left
                 // because "2.0" <= "3.0".

@@ -46,8 +46,8 @@ namespace TelemetryManagement.Tests
             {
                 ("Other", "1.0", "AnyProduct", false), ("Other", "2.0", "AnyProduct", true),
                 ("Prod", "9.9", "AnyVersion", false), ("Other", "9.9", "AnyVersion", true),
-                ("Prod", "2.0", "Later", false), ("Prod", "3.0", "Later", false), ("Prod", "1.0", "Later", true),
-                ("Prod", "1.0", "Earlier", false), ("Prod", "3.0", "Earlier", true),
+                ("Prod", "2.0", "Later", false), ("Prod", "3.0", "Later", false), ("Prod", "1.0", "Later", true), ("Prod", "10.0", "Later", false),
+                ("Prod", "1.0", "Earlier", false), ("Prod", "3.0", "Earlier", true), ("Prod", "10.0", "Earlier", true),
                 ("Prod", "1.0", "Exact", false), ("prod", "1.0", "EXACT", false),
                 ("Prod", "1.1", "Exact", true), ("Prod", "1.0", "Other", true),
             };
