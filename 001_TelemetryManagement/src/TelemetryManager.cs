@@ -58,6 +58,7 @@ namespace TelemetryManagement
                 dBManager.DeleteEvent(dBManager.ReadEvent());
                 callBackWithStatus(false);
             } while (waitHandleSignaled != 0);
+            scrapeTimer.Dispose();
             callBackWithStatus(false);
             dBManager.CloseDB();
             Thread.Sleep(2000);
