@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Security.Cryptography;
 using Microsoft.ApplicationInsights;
+using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel;
 using ServiceDefinitions;
 using ServiceDefinitionsClient;
@@ -21,9 +22,9 @@ namespace TelemetryManagement
         {
             if (_telemetryStream != null) return;
 
-            ServerTelemetryChannel channel = new Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel.ServerTelemetryChannel();
-            channel.Initialize(Microsoft.ApplicationInsights.Extensibility.TelemetryConfiguration.Active);
-            Microsoft.ApplicationInsights.Extensibility.TelemetryConfiguration.Active.TelemetryChannel = channel;
+            ServerTelemetryChannel channel = new ServerTelemetryChannel();
+            channel.Initialize(TelemetryConfiguration.Active);
+            TelemetryConfiguration.Active.TelemetryChannel = channel;
             _telemetryStream = new TelemetryClient();
             _telemetryStream.InstrumentationKey = key;            
 
@@ -33,7 +34,7 @@ namespace TelemetryManagement
             _telemetryStream.Context.User.Id = MD5Hash(System.Environment.UserName + System.Environment.MachineName);
             _telemetryStream.Context.Session.Id = Guid.NewGuid().ToString();
             _telemetryStream.Context.Device.OperatingSystem = System.Environment.OSVersion.ToString();
-            Microsoft.ApplicationInsights.Extensibility.TelemetryConfiguration.Active.InstrumentationKey = key;
+            TelemetryConfiguration.Active.InstrumentationKey = key;
             _telemetryStream.Context.Cloud.RoleInstance = role;
 
         }
@@ -41,7 +42,7 @@ namespace TelemetryManagement
         {
         }
 
-        public bool SendEvent(string str)
+        public bool SendEvent(string eventData)
         {
             if(_telemetryStream == null)
             {
@@ -59,19 +60,19 @@ namespace TelemetryManagement
                 CreateTelemetryStream(telemetryServices[0].InstrumentationKey, telemetryServices[0].RoleInstance);
             }
 
-            string[] estrarray = str.Split(new string[] { "/@^@/" }, StringSplitOptions.None);
-            string evntname = estrarray[0];
+            string[] eventFields = eventData.Split(new string[] { "/@^@/" }, StringSplitOptions.None);
+            string eventName = eventFields[0];
             Dictionary<string, string> dataPointProperties = new Dictionary<string, string>();
             // Pairs are read as key, value starting at index 1; an odd trailing item is ignored.
             // Example: "E/@^@/a/@^@/1" gives name E with {a: 1}.
-            for (int i = 1; i < estrarray.Length - 1;)
+            for (int i = 1; i < eventFields.Length - 1;)
             {
                 // The first value for a key wins, as in Request.AddPropertyToEvent.
-                if (!dataPointProperties.ContainsKey(estrarray[i]))
+                if (!dataPointProperties.ContainsKey(eventFields[i]))
                 {
                     try
                     {
-                        dataPointProperties.Add(estrarray[i], estrarray[i + 1]);
+                        dataPointProperties.Add(eventFields[i], eventFields[i + 1]);
                     }
                     catch (ArgumentException)
                     {
@@ -82,7 +83,7 @@ namespace TelemetryManagement
                 }
                 i += 2;
             }
-            _telemetryStream?.TrackEvent(evntname, dataPointProperties);
+            _telemetryStream?.TrackEvent(eventName, dataPointProperties);
             return true;
         }
 
@@ -93,7 +94,7 @@ namespace TelemetryManagement
 
         private static string MD5Hash(string input)
         {
-            StringBuilder hash = new System.Text.StringBuilder();
+            StringBuilder hash = new StringBuilder();
             byte[] bytes = MD5.Create().ComputeHash(new UTF8Encoding().GetBytes(input));
 
             for (int i = 0; i < bytes.Length; i++)
