@@ -109,7 +109,6 @@ namespace TelemetryManagement
                 if (!Blacklisted(request) && NumberRecordsDB() < maxTableRecordsNumber)
                 {
                     StringBuilder sb = new StringBuilder();
-                    string data = null;
                     sb.Append(request.EventName);
                     // "/@^@/" separates alternating keys and values after the event name;
                     // EventSender.SendEvent splits on the same token, so a key or value that
@@ -121,8 +120,7 @@ namespace TelemetryManagement
                     // One random GUID per product name lasts for the process lifetime, or until
                     // ClearProductIdentifier removes it, so events of one product share a session
                     // id.
-                    string product_name = GetProductIdentifier(request.Product);
-                    sb.Append(product_name);
+                    sb.Append(GetProductIdentifier(request.Product));
 
                     sb.Append("/@^@/Built-in-Product-Name/@^@/");
                     sb.Append(request.Product);
@@ -138,17 +136,15 @@ namespace TelemetryManagement
                     foreach (KeyValuePair<string, string> property in request.DataPointProperties)
                     {
                         sb.Append("/@^@/");
-                        sb.Append(property.Key.ToString());
+                        sb.Append(property.Key);
                         sb.Append("/@^@/");
                         sb.Append(property.Value.ToString());
                     }
 
-                    data = sb.ToString();
-
                     using (var command = new SqliteCommand(
 			  "INSERT INTO " + TelemetryTableName + " (eventData) values (@eventData)", m_dbConnection))
                     {
-                        command.Parameters.AddWithValue("@eventData", data);
+                        command.Parameters.AddWithValue("@eventData", sb.ToString());
                         command.ExecuteNonQuery();
                     }
                 }
@@ -263,8 +259,8 @@ namespace TelemetryManagement
             {
                 // Exceptions are swallowed because an exception escaping a System.Threading.Timer
                 // callback would end the process.
-                if (context == null || !(context is DBManager)) return;
-                (context as DBManager).QueryDatapoints();
+                if (context is not DBManager dbManager) return;
+                dbManager.QueryDatapoints();
             }
             catch (System.Exception) { }
         }
